@@ -83,9 +83,6 @@ namespace TalkMail
         public EmailClient()
         {
             this.settings = new Settings2();
-            // The handler is registered on a static event when the object is built. CreateSentFile
-            // removes it after the first send, so each instance records only one sent email.
-            SmtpHelper.EmailSent += new SmtpHelper.EmailSentHandler(SmtpHelper_EmailSent);
         }
 
         #endregion
@@ -203,16 +200,26 @@ namespace TalkMail
 
         public bool SendTalkMail()
         {
-            return SmtpHelper.SendMail(this.settings.SmtpServer, this.settings.Port, 
-                this.settings.IsAuthenticationRequired, this.settings.Username, this.settings.Password,
-                this.settings.IsSsl, this.settings.IsHtml, 
-                this.EmailBody, this.settings.FromEmail,
-                this.settings.YourName,
-                this.ToEmail, this.Cc, this.Bcc, this.Subject,
-                this.ReadReceipt,
-                this.VoiceMailItemPath, 
-                this.settings.YourPicture,
-                this.AttachmentList);
+            // The handler is on the static event only while this instance sends, so it records
+            // this send alone.
+            SmtpHelper.EmailSent += new SmtpHelper.EmailSentHandler(SmtpHelper_EmailSent);
+            try
+            {
+                return SmtpHelper.SendMail(this.settings.SmtpServer, this.settings.Port, 
+                    this.settings.IsAuthenticationRequired, this.settings.Username, this.settings.Password,
+                    this.settings.IsSsl, this.settings.IsHtml, 
+                    this.EmailBody, this.settings.FromEmail,
+                    this.settings.YourName,
+                    this.ToEmail, this.Cc, this.Bcc, this.Subject,
+                    this.ReadReceipt,
+                    this.VoiceMailItemPath, 
+                    this.settings.YourPicture,
+                    this.AttachmentList);
+            }
+            finally
+            {
+                SmtpHelper.EmailSent -= new SmtpHelper.EmailSentHandler(SmtpHelper_EmailSent);
+            }
         }
 
         private void SmtpHelper_EmailSent()
@@ -264,10 +271,6 @@ namespace TalkMail
                 }
                 sw.WriteLine("Attachment(s): {0}", String.IsNullOrEmpty(lAttachment) ? "(None)" : lAttachment);               
             }
-
-            // The handler is removed before the file is marked read-only. If any earlier step
-            // throws, the handler stays subscribed.
-            SmtpHelper.EmailSent -= new SmtpHelper.EmailSentHandler(SmtpHelper_EmailSent);
 
             // set the readonly attribute
             File.SetAttributes(sentFilePath, File.GetAttributes(sentFilePath) | FileAttributes.ReadOnly);

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace TalkMail
+{
+    public partial class App : Application
+    {
+    }
+}
