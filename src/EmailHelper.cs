@@ -27,7 +27,7 @@ namespace TalkMail
 			}
 
 			// if it's a distribution email, ignore it
-			if (Regex.Match(emailAddresses, @"^\[.+\]$").Success)
+			if (Regex.Match(emailAddresses, @"^\[[^\]]+\]$").Success)
 			{
 				return true;
 			}

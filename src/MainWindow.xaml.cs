@@ -141,6 +141,10 @@ namespace TalkMail
                 }
                 catch
                 {
+                    // The record timer is stopped and the empty item is discarded, as on a stop
+                    // under one second.
+                    btnPause.IsEnabled = false;
+                    voiceListControl.UpdateDurationAndSize();
                     MessageBox.Show("Recording device not found.", "Error", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                 }
             }
@@ -888,7 +892,7 @@ namespace TalkMail
             {
                 if (combo.Text != currentText)
                 {
-                    combo.Text += currentText.TrimStart(Settings2.EmailDelimiters.ToCharArray());
+                    combo.Text = currentText.TrimStart(Settings2.EmailDelimiters.ToCharArray());
                 }
             });
         }

@@ -123,12 +123,13 @@ namespace TalkMail
                     {
                         File.Delete(settings.YourPicture);
                     }
-
-                    settings.YourPicture = String.Empty;
                 }
                 catch
                 {
                 }
+
+                // Cleared even when the file can't be deleted, so no mail shows the old picture.
+                settings.YourPicture = String.Empty;
 
                 return;
             }
@@ -305,8 +306,7 @@ namespace TalkMail
                 // thread and must not touch controls.
                 string smtpServer = this.tbSmtpServer.Text;
                 // An empty or overlong port makes int.Parse throw here. The catch below then
-                // restores the button, but the window has already been enlarged and is not shrunk
-                // back.
+                // hides the bar, shrinks the window back and restores the button.
                 int port = int.Parse(this.tbPort.Text);
                 string username = this.tbUsername.Text;
                 string password = this.tbPassword.Password;
@@ -347,6 +347,10 @@ namespace TalkMail
             }
             catch
             {
+                pb.Visibility = System.Windows.Visibility.Hidden;
+                this.Height = this.Height - heightIncreasePixels;
+                this.MyDataGrid.Height = this.MyDataGrid.Height - heightIncreasePixels;
+
                 this.btnTestConnection.IsEnabled = true;
                 this.btnTestConnection.Content = btnContentStr;
 

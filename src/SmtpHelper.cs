@@ -83,10 +83,15 @@ namespace TalkMail
         /// <returns>Boolean.</returns>
         private static bool CheckResponse(Socket socket, int expectedCode)
         {
-            // Waits with no limit until bytes arrive, so a server that accepts the connection but
-            // never replies blocks this call.
+            // Waits up to five seconds for bytes to arrive, so a server that accepts the connection
+            // but never replies gives false.
+            DateTime responseTimeLimit = DateTime.Now.AddSeconds(5);
             while (socket.Available == 0)
             {
+                if (DateTime.Now > responseTimeLimit)
+                {
+                    return false;
+                }
                 System.Threading.Thread.Sleep(125);
             }
 
@@ -125,12 +130,13 @@ namespace TalkMail
                 smtpClient.Credentials = new NetworkCredential(username, password);
             }
 
+            MailMessage mailMessage = null;
             try
             {
                 smtpClient.EnableSsl = isSsl;
 
                 // The test message goes from the sender to the same address.
-                MailMessage mailMessage = new MailMessage(fromEmail, fromEmail);
+                mailMessage = new MailMessage(fromEmail, fromEmail);
                 mailMessage.Subject = "TalkMail Connection Test Email";
                 mailMessage.Body = "Connection test email from TalkMail 2.0.";
                 // SendCompleted is raised only by SendAsync, so this handler does not run for the
@@ -144,6 +150,14 @@ namespace TalkMail
             catch
             {
                 return false;
+            }
+            finally
+            {
+                if (mailMessage != null)
+                {
+                    mailMessage.Dispose();
+                }
+                smtpClient.Dispose();
             }
         }
 
@@ -207,6 +221,7 @@ namespace TalkMail
             {
                 if (e.SocketErrorCode != SocketError.WouldBlock)
                 {
+                    this_socket.Close();
                     throw e;
                 }
             }
@@ -217,12 +232,16 @@ namespace TalkMail
             {
                 if (DateTime.Now > connect_time_limit)
                 {
+                    this_socket.Close();
                     throw new TimeoutException("Timeout during connection attempt.");
                 }
                 if (this_socket.Poll(100, SelectMode.SelectError))
                 {
-                    // The pending socket error code is turned into a SocketException.
-                    throw new SocketException((int)this_socket.GetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Error));
+                    // The pending socket error code is turned into a SocketException, and the
+                    // socket is closed.
+                    SocketException error = new SocketException((int)this_socket.GetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Error));
+                    this_socket.Close();
+                    throw error;
                 }
             }
 
@@ -265,15 +284,16 @@ namespace TalkMail
                 smtpClient.Credentials = new NetworkCredential(Username, Password);
             }
 
+            // prepare email message
+            MailMessage mailMessage = new MailMessage();
+
             try
             {
                 smtpClient.EnableSsl = IsSsl;
 
-                // prepare email message
-                MailMessage mailMessage = new MailMessage();
                 mailMessage.IsBodyHtml = IsHtml;                
-                // An ASCII body encoding changes any non-ASCII body characters.
-                mailMessage.BodyEncoding = Encoding.ASCII;
+                // UTF-8 keeps accented and non-Latin body characters as they are.
+                mailMessage.BodyEncoding = Encoding.UTF8;
                 mailMessage.Body = EmailBody;
 
                 // Replies go to the sender with the display name as given, while From gets the
@@ -359,8 +379,9 @@ namespace TalkMail
             }
             catch (Exception oException)
             {
-                // On any failure the voice text for this item is removed and the message is
-                // wrapped for display.
+                // On any failure the message lets go of its attached files, the voice text for
+                // this item is removed and the error is wrapped for display.
+                mailMessage.Dispose();
                 VoiceMailItem.DeleteSentVoicemailText(VoiceMailItemPath);
                 MessageShowHelper.MessageError("Error occurred:" + Environment.NewLine + TextHelper.Wrap(oException.Message));
 

@@ -44,7 +44,7 @@ namespace TalkMail
             {
                 // The current line is flushed before the new word is added, so a line never goes
                 // over maxLength unless one word does.
-                if (current.Length > availableWidth || current.Length + item.Length > availableWidth)
+                if (current.Length > 0 && (current.Length > availableWidth || current.Length + 1 + item.Length > availableWidth))
                 {
                     strings.Add(current);
                     current = "";

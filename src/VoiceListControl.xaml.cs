@@ -189,6 +189,8 @@ namespace TalkMail
 		public void PlayListItem(VoiceMailItem item)
 		{
 			selectedVoiceMailItem = item;
+			// The item's own path, so blinking restores this item and no other.
+			filePathBuffer = item.FilePath;
 			playTimer.Start();
 		}
 
@@ -407,8 +409,9 @@ namespace TalkMail
 				tb.Select(0, 0);
 			}
 
-			// Case-insensitive, so changing only letter case does not rename.
-			if (tb.Text.ToLower() != FileNameOld.ToLower())
+			// Case-insensitive, so changing only letter case does not rename. Only the selected
+			// item's own box renames it, since FileNameOld is that item's name.
+			if (tb.DataContext == listView1.SelectedItem && tb.Text.ToLower() != FileNameOld.ToLower())
 			{
 				VoiceMailItem vmi = listView1.SelectedItem as VoiceMailItem;
 				// The rename raises a watcher event. This flag stops that event from reloading the

@@ -14,6 +14,9 @@ namespace TalkMail.Tests
         [Fact]
         public void SendTalkMail_DeliversTheVoiceMailAndWritesAReadOnlySentRecord()
         {
+            Settings2 settings = new Settings2();
+            settings.YourName = "Zoë <b>Lee</b>";
+            settings.Save();
             string voice = MakeVoiceFile();
             string notes = Path.Combine(Settings2.MyDocumentsTalkMailFolder, "notes.txt");
             File.WriteAllText(notes, "notes");
@@ -31,8 +34,8 @@ namespace TalkMail.Tests
             Assert.Contains("Disposition-Notification-To: ann@example.com", mail);
             Assert.Contains("filename=\"" + Path.GetFileName(voice) + "\"", mail);
             Assert.Contains("notes.txt", mail);
-            Assert.Contains("from Ann Lee.", mail);
-            Assert.DoesNotContain("@@IMAGE@@", mail);
+            Assert.Contains("from Zoë Lee.", HtmlBody(mail));
+            Assert.DoesNotContain("@@IMAGE@@", HtmlBody(mail));
 
             string sentRecord = Path.Combine(Settings2.SentVoiceFileDirLong, Path.GetFileNameWithoutExtension(voice) + ".txt");
             Assert.True((File.GetAttributes(sentRecord) & FileAttributes.ReadOnly) != 0);
@@ -54,7 +57,7 @@ namespace TalkMail.Tests
             Assert.True(NewVoiceMail(MakeVoiceFile()).SendTalkMail());
 
             string mail = this.Server.Mails().Single();
-            Assert.Contains("src=\"cid:mepng", mail);
+            Assert.Contains("src=\"cid:mepng", HtmlBody(mail));
             Assert.Contains("image/png", mail);
         }
 

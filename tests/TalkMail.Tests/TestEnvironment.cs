@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -140,6 +142,15 @@ namespace TalkMail.Tests
             string path = new VoiceMailItem().FilePathConstant;
             File.WriteAllBytes(path, new byte[40]);
             return path;
+        }
+
+        /// <summary>
+        /// The HTML body of a received mail, decoded from its base64 transfer encoding.
+        /// </summary>
+        protected static string HtmlBody(string mail)
+        {
+            Match part = Regex.Match(mail, @"text/html; charset=utf-8\r?\ncontent-transfer-encoding: base64\r?\n\r?\n([^-]+)", RegexOptions.IgnoreCase);
+            return Encoding.UTF8.GetString(Convert.FromBase64String(part.Groups[1].Value));
         }
 
         /// <summary>
