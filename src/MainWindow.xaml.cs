@@ -326,9 +326,9 @@ namespace TalkMail
         private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
             // The window is passed to soundPlayer.Play, and this hook resets the play controls and
-            // unlocks the list when message 953 reaches the window. Returning zero without setting
+            // unlocks the list when MM_MCINOTIFY reaches the window. Returning zero without setting
             // handled leaves the message for normal processing.
-            if (msg == 953)
+            if (msg == SoundPlayer.MM_MCINOTIFY)
             {
                 soundPlayer.Stop();
                 btnPause.IsEnabled = false;
