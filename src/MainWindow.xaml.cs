@@ -492,8 +492,7 @@ namespace TalkMail
 
                 worker.DoWork += (s, args) =>
                 {
-                    bool sendEmailSuccess = ec.SendTalkMail();
-                    args.Result = sendEmailSuccess;
+                    args.Result = ec.SendTalkMail();
                 };
 
                 worker.ProgressChanged += (s, args) =>

@@ -319,9 +319,7 @@ namespace TalkMail
                     Thread.Sleep(1000);                    
 
                     EmailClient ec = new EmailClient();
-                    string connectionTestTxt = ec.TestConnection(smtpServer, port, username, password, isSsl, authReq);
-
-                    args.Result = connectionTestTxt;
+                    args.Result = ec.TestConnection(smtpServer, port, username, password, isSsl, authReq);
                 };
 
                 bgWorker.ProgressChanged += (s, args) =>

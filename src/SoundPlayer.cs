@@ -129,9 +129,7 @@ namespace TalkMail
 				ms = 0;
 			}
 
-			int timer = ms / 1000;
-
-			return timer;
+			return ms / 1000;
 		}
 	}
 }
